@@ -46,6 +46,7 @@ namespace CloudSignerNg
 
       AppConfig = new CloudSignerConfig();
       AppConfig.Load();
+      resyncTimer.Start();
     }
 
     public void SetRepoClient(IRpcRepoClient client)
@@ -162,12 +163,11 @@ namespace CloudSignerNg
       {
         if (!force)
         {
-          // resyncTimer is never started in this file, so Elapsed only advances if it is started
-          // elsewhere. Reset also stops it.
+          // resyncTimer runs from construction; Restart begins the next interval.
           if (resyncTimer.Elapsed < TimeSpan.FromMinutes(ResyncTimeInMinutes))
             return;
 
-          resyncTimer.Reset();
+          resyncTimer.Restart();
         }
 
         var cards = GetAllCards();
@@ -583,6 +583,7 @@ namespace CloudSignerNg
           
           // Mark the attention flag
           _attentionRequired = snapshot.Cards.Any(c => c.SyncStatus is SyncStatus.SynchronizationIsTooBig or SyncStatus.ProviderIsDisconnected);
+          _anyProviderDisconnected = snapshot.Providers.Any(p => p.Disconnected);
 
           var providerChanged = ProvidersRegex().Match(change.Subject);
           var signatureMatch = SignatureRegex().Match(change.Subject);

@@ -47,5 +47,5 @@ internal class Program
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .LogToTrace(Avalonia.Logging.LogEventLevel.Warning)
-            .UseReactiveUI();
+            .UseReactiveUI(_ => { });
 }

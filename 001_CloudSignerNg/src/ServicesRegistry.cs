@@ -38,6 +38,8 @@ internal class ServicesRegistry
         services.AddSingleton<IRepoClientService, RepoClientService>();
         // Transient, so each resolve yields a new view model.
         services.AddTransient<ISignTransactionWindowViewModel, SignTransactionWindowViewModel>();
+        // The test window's view model gets an empty card.
+        services.AddTransient<CloudSigner.DataModel.Card>();
         // view models
         services.AddKeyedTransient<IPageViewModel, AboutViewModel>("About");
         // Singleton pages keep their state across navigations; transient pages are rebuilt on

@@ -156,7 +156,7 @@ namespace CloudSignerNg.ViewModels
             }
             
             // Is this modification within the branch of interest?
-            if (change.TypeOfChange != ChangeType.Modified || branch != RepoNodeBranch.DataTransaction)
+            if (change.TypeOfChange != ChangeType.Update || branch != RepoNodeBranch.DataTransaction)
             {
                 return;
             }
@@ -180,7 +180,7 @@ namespace CloudSignerNg.ViewModels
 
             // Ok, the state of this transaction object is changed.
             _transaction = transaction;
-            if (transaction.State == State.TransactionDone)
+            if (transaction.State == State.Done)
             {
                 TransactionDone = true;
                 // The finished card is taken from the snapshot, so the label and shortened serial
@@ -192,16 +192,16 @@ namespace CloudSignerNg.ViewModels
                     // set readonly properties
                     _card = card;
                     Label = _card.Label;
-                    SerialNumber = card.SerialNumber.Shorten(4);
+                    SerialNumber = DataUtil.Shorten(card.SerialNumber, 4);
                 }
             }
-            else if (transaction.State == State.Removed)
+            else if (transaction.State == State.Canceled)
             {
-                // A removed transaction is ignored in place: Initialize resets the fields but
+                // A canceled transaction is ignored in place: Initialize resets the fields but
                 // leaves _transaction set.
                 Initialize();
             }
-            else if (transaction.State == State.TransactionError)
+            else if (transaction.State == State.Error)
             {
                 // Setting done as well as error makes the button available, so the user can leave
                 // through the "finish" path.

@@ -17,6 +17,7 @@ using MsBox.Avalonia.Models;
 using Microsoft.Extensions.DependencyInjection;
 using NLog;
 using ReactiveUI;
+using INavigation = CloudSignerNg.Interfaces.INavigation;
 
 namespace CloudSignerNg.ViewModels;
 

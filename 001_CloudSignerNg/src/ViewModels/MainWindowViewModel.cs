@@ -94,7 +94,7 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
         set { this.RaiseAndSetIfChanged(ref _cards, value); }
     }
 
-    public ReactiveCommand<string, System.Reactive.Unit> ChangePageCommand { get; }
+    public ReactiveCommand<string, Unit> ChangePageCommand { get; }
 
     /// <summary>
     ///  Handler forwarded from add new card view to add new card to the repository

@@ -266,8 +266,8 @@ namespace CloudSignerNg.ViewModels
             }
         }
         
-        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CommitTransactionCommand { get; }
-        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> CancelTransactionCommand { get; }
+        public ReactiveCommand<Unit, Unit> CommitTransactionCommand { get; }
+        public ReactiveCommand<Unit, Unit> CancelTransactionCommand { get; }
         
         public Action InternalCloseAction { get; set; }
 
@@ -384,7 +384,7 @@ namespace CloudSignerNg.ViewModels
             if (branch != RepoNodeBranch.SignTransaction)
                 return;
             
-            if (change.TypeOfChange != ChangeType.Updated)
+            if (change.TypeOfChange != ChangeType.Update)
                 return;
 
             SignTransaction newSignTransactionRevision = ServicesRegistry.ServiceProvider

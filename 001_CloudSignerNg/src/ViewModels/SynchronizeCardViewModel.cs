@@ -134,7 +134,7 @@ namespace CloudSignerNg.ViewModels
             if (_transaction == null)
                 return;
             
-            if (change.TypeOfChange == ChangeType.Updated && branch == RepoNodeBranch.DataTransaction)
+            if (change.TypeOfChange == ChangeType.Update && branch == RepoNodeBranch.DataTransaction)
             {
                 var cloudSignerContext = ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>();
                 if (cloudSignerContext == null)
@@ -328,6 +328,6 @@ namespace CloudSignerNg.ViewModels
             }
         }
 
-        public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> SynchronizeCardCommand { get; }
+        public ReactiveCommand<Unit, Unit> SynchronizeCardCommand { get; }
     }
 }

@@ -1,0 +1,8 @@
+namespace CloudSignerNg.Interfaces;
+
+/// <summary>
+/// Settings page model.
+/// </summary>
+public interface IConfigurationViewModel : IPageViewModel
+{
+}
