@@ -1,0 +1,67 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using System.Reflection;
+using CloudSigner.RepoClient;
+using CloudSignerNg.Tests;
+
+[assembly: AvaloniaTestApplication(typeof(TestApp))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer(typeof(ExitLastOrderer))]
+
+namespace CloudSignerNg.Tests;
+
+/// <summary>
+/// The whole program, headless: App starts the RepoServer stand-in from the test folder
+/// (RepoConfig.json there picks the test ports) and the settings go to a folder of the test run.
+/// </summary>
+public static class TestApp
+{
+	public static readonly ClassicDesktopStyleApplicationLifetime Lifetime = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+
+	public static AppBuilder BuildAvaloniaApp()
+	{
+		var home = Directory.CreateTempSubdirectory("cloudsigner-tests").FullName;
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+		var builder = Program.BuildAvaloniaApp()
+			.UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+		// The session sets the application up itself; the lifetime is handed in as SetupWithLifetime does.
+		typeof(AppBuilder).GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+			.First(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(builder, Lifetime);
+		return builder;
+	}
+
+	/// <summary>Runs the UI loop (timers, posted events) until the condition holds.</summary>
+	public static async Task WaitFor(Func<bool> condition, int seconds = 20)
+	{
+		var end = DateTime.UtcNow.AddSeconds(seconds);
+		while (!condition())
+		{
+			Assert.True(DateTime.UtcNow < end, "timed out waiting");
+			Dispatcher.UIThread.RunJobs();
+			await Task.Delay(50);
+		}
+	}
+
+	/// <summary>A second client to the same repository, as the other programs on the machine are.</summary>
+	public static RpcRepoClient Client()
+	{
+		var config = new RepoConfig();
+		config.Load();
+		var client = new RpcRepoClient();
+		client.Initialize(config.TcpRpcAddress, config.TcpBroadcastAddress);
+		client.Connect();
+		return client;
+	}
+}
+
+/// <summary>Exit shuts the repository down, so its collection runs last.</summary>
+public class ExitLastOrderer : Xunit.v3.ITestCollectionOrderer
+{
+	public IReadOnlyCollection<TTestCollection> OrderTestCollections<TTestCollection>(IReadOnlyCollection<TTestCollection> testCollections)
+		where TTestCollection : notnull, Xunit.Sdk.ITestCollection =>
+		testCollections.OrderBy(c => c.TestCollectionDisplayName.Contains("Exit")).ToList();
+}
