@@ -81,10 +81,10 @@ namespace UiControlsNg
 
         private void OttInput_GotFocus(object? sender, RoutedEventArgs e)
         {
-            // If focus lands on a box before the filled digits, it is moved back to the current
-            // entry position.
+            // If focus lands on the control or on a box past the filled digits, it is moved to the
+            // current entry position.
             if (!IsInitialized) return;
-            if (GetFocused() < MaxDigits)
+            if (GetFocused() >= _position)
             {
                 FocusDigit(_position);
             }

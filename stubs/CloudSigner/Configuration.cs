@@ -23,7 +23,7 @@ public class CloudSignerConfig : ICloudSignerConfig
 	public string RepoFile { get; set; } = "RepoServer.dll";
 
 	public static string SettingsFile => Path.Combine(
-		Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CloudSignerNg", "settings.json");
+		Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "CloudSignerNg", "settings.json");
 
 	public void Load()
 	{

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using CloudSigner.DataModel;
 using CloudSignerNg.Interfaces;
@@ -30,5 +31,18 @@ public class StartTests
 		{
 			client.Disconnect();
 		}
+	}
+
+	[Fact]
+	public void A_second_start_exits_while_one_instance_runs()
+	{
+		using var running = new Mutex(true, "Local\\09E92B9F-4A2A-4469-856C-F42D6A70CA9D", out _);
+		var second = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "CloudSignerNg.dll"))
+		{
+			RedirectStandardError = true
+		})!;
+		Assert.True(second.WaitForExit(20000));
+		Assert.Equal(0, second.ExitCode);
+		Assert.Empty(second.StandardError.ReadToEnd());
 	}
 }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using System.Diagnostics;
 using System.Reflection;
 using CloudSigner.RepoClient;
 using CloudSignerNg.Tests;
@@ -24,6 +25,9 @@ public static class TestApp
 
 	public static AppBuilder BuildAvaloniaApp()
 	{
+		// A server left by an aborted run would hold the ports.
+		foreach (var server in RepoServers())
+			server.Kill();
 		var home = Directory.CreateTempSubdirectory("cloudsigner-tests").FullName;
 		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
 		var builder = Program.BuildAvaloniaApp()
@@ -33,6 +37,12 @@ public static class TestApp
 			.First(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(builder, Lifetime);
 		return builder;
 	}
+
+	/// <summary>The RepoServer processes started from this folder.</summary>
+	public static Process[] RepoServers() => Process.GetProcesses()
+		.Where(p => File.Exists($"/proc/{p.Id}/cmdline") &&
+			File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(Path.Combine(AppContext.BaseDirectory, "RepoServer.dll")))
+		.ToArray();
 
 	/// <summary>Runs the UI loop (timers, posted events) until the condition holds.</summary>
 	public static async Task WaitFor(Func<bool> condition, int seconds = 20)
