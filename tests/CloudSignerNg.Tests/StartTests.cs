@@ -24,6 +24,11 @@ public class StartTests
 		{
 			client.Patch("/providers/2", new { Disconnected = false });
 			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.Normal);
+			var tooBig = "/cards/" + client.GetNewNodeId("/cards");
+			client.Create(tooBig, new Card { Label = "Too big", Provider = "/providers/1", SyncStatus = SyncStatus.SynchronizationIsTooBig });
+			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.AttentionRequired);
+			client.Delete<Card>(tooBig);
+			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.Normal);
 			client.Patch("/providers/2", new { Disconnected = true });
 			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.ProviderDisconnected);
 		}

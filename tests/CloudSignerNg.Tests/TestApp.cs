@@ -56,6 +56,8 @@ public static class TestApp
 		}
 	}
 
+	public static void RunJobs() => Dispatcher.UIThread.RunJobs();
+
 	/// <summary>A second client to the same repository, as the other programs on the machine are.</summary>
 	public static RpcRepoClient Client()
 	{

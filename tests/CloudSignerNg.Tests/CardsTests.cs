@@ -1,0 +1,122 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using CloudSigner.DataModel;
+using CloudSignerNg.Interfaces;
+using CloudSignerNg.Util;
+using CloudSignerNg.ViewModels;
+using CloudSignerNg.Views;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace CloudSignerNg.Tests;
+
+public class CardsTests
+{
+	private static MainWindowViewModel Main => (MainWindowViewModel)ServicesRegistry.ServiceProvider.GetService<IMainModel>()!;
+	private static ICloudSignerContext Context => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!;
+
+	private static CarouselCardViewModel Tile(string path) =>
+		Main.Cards.OfType<CarouselCardViewModel>().SingleOrDefault(c => c.Card.NodePath == path);
+
+	/// <summary>Adds a card through the add-card page with the given code; returns the page.</summary>
+	private static async Task<AddNewCardViewModel> AddCard(string ott)
+	{
+		await TestApp.WaitFor(() => Context.GetAllProviders().Length > 0);
+		Main.ChangeView("About");
+		Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
+		var page = Assert.IsType<AddNewCardViewModel>(Main.CurrentPage);
+		page.SelectedProvider = page.Providers.Single(p => p.Name == "Cloud provider");
+		page.OttCode = ott;
+		page.OttComplete = true;
+		page.CreateCardCommand.Execute().Subscribe();
+		await TestApp.WaitFor(() => page.TransactionDone);
+		return page;
+	}
+
+	/// <summary>A filled card, added as the user does; the main window's selection moves to it.</summary>
+	public static async Task<string> AddedCard()
+	{
+		var page = await AddCard("123456");
+		var path = CardShownBy(page).NodePath;
+		page.CreateCardCommand.Execute().Subscribe();
+		await TestApp.WaitFor(() => Tile(path) != null);
+		Main.OnCardSelected(Tile(path));
+		return path;
+	}
+
+	private static Card CardShownBy(AddNewCardViewModel page) =>
+		Context.GetAllCards().Single(c => DataUtil.Shorten(c.SerialNumber, 4) == page.SerialNumber);
+
+	[AvaloniaFact]
+	public async Task Add_card_creates_it_at_the_provider_and_returns_to_the_cards_view()
+	{
+		await TestApp.WaitFor(() => Context.GetAllProviders().Length > 0);
+		Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
+		var page = Assert.IsType<AddNewCardViewModel>(Main.CurrentPage);
+		page.SelectedProvider = page.Providers.Single(p => p.Name == "Offline provider");
+		Assert.False(page.OttEnabled);
+
+		page = await AddCard("123456");
+		Assert.False(page.TransactionError);
+		Assert.Equal(Localizer.Localizer.Instance["AddNewCardView_NewCardLabel"], page.Label);
+		var card = CardShownBy(page);
+		Assert.Equal(2, card.Keys.Length);
+
+		page.CreateCardCommand.Execute().Subscribe();
+		Assert.IsType<CardViewModel>(Main.CurrentPage);
+		Assert.NotNull(Tile(card.NodePath));
+		Assert.True(page.Initial);
+	}
+
+	[AvaloniaFact]
+	public async Task A_refused_code_shows_the_providers_message()
+	{
+		var page = await AddCard("000000");
+		Assert.True(page.TransactionError);
+		Assert.Equal("The one-time code was refused", page.ErrorMessage);
+		Assert.True(page.ButtonEnabled);
+		page.CreateCardCommand.Execute().Subscribe();
+		Assert.True(page.Initial);
+	}
+
+	[AvaloniaFact]
+	public async Task Card_page_inserts_renames_and_deletes_the_selected_card()
+	{
+		var path = await AddedCard();
+		var page = Assert.IsType<CardViewModel>(Main.CurrentPage);
+		Assert.Equal(path, page.Card!.NodePath);
+		Assert.Equal("Cloud provider", page.Properties[2].Value);
+
+		page.ToggleCardCommand.Execute().Subscribe();
+		Assert.True(page.CardInserted);
+		Assert.Contains(Context.GetAllReaders(), r => r.Card == path);
+		await TestApp.WaitFor(() => Tile(path).Inserted);
+		page.ToggleCardCommand.Execute().Subscribe();
+		Assert.False(page.CardInserted);
+		await TestApp.WaitFor(() => !Tile(path).Inserted);
+
+		// Rename through the view's dialog.
+		var window = new Window { Content = new CardView { DataContext = page } };
+		window.Show();
+		var open = window.GetVisualDescendants().OfType<HyperlinkButton>()
+			.Single(b => b.Command is not null && b.Command != page.ToggleCardCommand && b.Command != page.DeleteCardCommand && b.Command != page.SynchronizeCardCommand);
+		open.Command!.Execute(null);
+		TestApp.RunJobs();
+		var name = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "CardName");
+		name.Text = "Renamed card";
+		var change = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsDefault);
+		change.Command!.Execute(change.CommandParameter);
+		await TestApp.WaitFor(() => Tile(path).UserName == "Renamed card");
+		Assert.Equal("Renamed card", page.Properties[0].Value);
+
+		// Delete after the confirm box.
+		page.DeleteCardCommand.Execute().Subscribe();
+		await TestApp.WaitFor(() => TestApp.Lifetime.Windows.Count > 1 && YesButton() != null);
+		YesButton()!.Command!.Execute(YesButton()!.CommandParameter);
+		await TestApp.WaitFor(() => Tile(path) == null);
+		window.Close();
+	}
+
+	private static Button YesButton() => TestApp.Lifetime.Windows.SelectMany(w => w.GetVisualDescendants()).OfType<Button>()
+		.FirstOrDefault(b => Equals(b.Content, Localizer.Localizer.Instance["CardViewModel_DeleteCard_Yes"]));
+}
