@@ -8,23 +8,20 @@ namespace CloudSignerNg.Tests;
 
 public class CardDataTests
 {
-	private static MainWindowViewModel Main => (MainWindowViewModel)ServicesRegistry.ServiceProvider.GetService<IMainModel>()!;
-	private static ICloudSignerContext Context => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!;
-
 	[AvaloniaFact]
 	public async Task Synchronize_fills_the_seeded_card_that_needs_it_after_a_refused_code()
 	{
-		await TestApp.WaitFor(() => Main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == "/cards/1"));
-		var tile = Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1");
+		await TestApp.WaitFor(() => TestApp.Main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == "/cards/1"));
+		var tile = TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1");
 		Assert.True(tile.NeedsSynchronization);
-		Main.OnCardSelected(tile);
-		var card = Assert.IsType<CardViewModel>(Main.CurrentPage);
+		TestApp.Main.OnCardSelected(tile);
+		var card = Assert.IsType<CardViewModel>(TestApp.Main.CurrentPage);
 		Assert.True(card.NeedsSynchronization);
 
 		foreach (var (ott, refused) in new[] { ("111111", true), ("123456", false) })
 		{
 			card.SynchronizeCardCommand.Execute().Subscribe();
-			var sync = Assert.IsType<SynchronizeCardViewModel>(Main.CurrentPage);
+			var sync = Assert.IsType<SynchronizeCardViewModel>(TestApp.Main.CurrentPage);
 			sync.OttCode = ott;
 			sync.OttComplete = true;
 			sync.SynchronizeCardCommand.Execute().Subscribe();
@@ -33,23 +30,23 @@ public class CardDataTests
 			Assert.Equal(refused ? "The one-time code was refused" : "", sync.ErrorMessage);
 			Assert.Equal(refused, sync.SerialNumber == "");
 			sync.SynchronizeCardCommand.Execute().Subscribe();
-			card = Assert.IsType<CardViewModel>(Main.CurrentPage);
+			card = Assert.IsType<CardViewModel>(TestApp.Main.CurrentPage);
 		}
-		await TestApp.WaitFor(() => !Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1").NeedsSynchronization);
-		Assert.Equal(SyncStatus.Synchronized, Context.GetAllCards().Single(c => c.NodePath == "/cards/1").SyncStatus);
+		await TestApp.WaitFor(() => !TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1").NeedsSynchronization);
+		Assert.Equal(SyncStatus.Synchronized, TestApp.Context.GetAllCards().Single(c => c.NodePath == "/cards/1").SyncStatus);
 	}
 
 	[AvaloniaFact]
 	public async Task Certificates_and_keys_show_the_selected_card_and_link_to_each_other()
 	{
 		var path = await CardsTests.AddedCard();
-		var keys = Context.GetAllCards().Single(c => c.NodePath == path).Keys;
+		var keys = TestApp.Context.GetAllCards().Single(c => c.NodePath == path).Keys;
 
-		Main.ChangeView("Certificates");
-		var certificates = Assert.IsType<CertificatesViewModel>(Main.CurrentPage);
+		TestApp.Main.ChangeView("Certificates");
+		var certificates = Assert.IsType<CertificatesViewModel>(TestApp.Main.CurrentPage);
 		Assert.Equal(keys.Select(k => k.CertificateId), certificates.Certificates.Select(c => c.CertificateId));
 		Assert.Same(certificates.Certificates[0], certificates.Selected);
-		Assert.Equal($"Virtual card {Context.GetAllCards().Single(c => c.NodePath == path).SerialNumber} key 1", certificates.Selected!.Subject);
+		Assert.Equal($"Virtual card {TestApp.Context.GetAllCards().Single(c => c.NodePath == path).SerialNumber} key 1", certificates.Selected!.Subject);
 		Assert.Equal("0", certificates.Selected.Properties[3].Value);
 
 		var output = new StringWriter();
@@ -60,20 +57,20 @@ public class CardDataTests
 		Assert.Contains(certificates.Selected.Subject, output.ToString());
 
 		certificates.NavigateKeyCommand.Execute(keys[1].KeyId).Subscribe();
-		var keysPage = Assert.IsType<KeysViewModel>(Main.CurrentPage);
+		var keysPage = Assert.IsType<KeysViewModel>(TestApp.Main.CurrentPage);
 		Assert.Equal(keys[1].KeyId, keysPage.Selected!.Id);
 		Assert.Equal(["Signing key 2", "RSA", "0", keys[1].KeyId, "010001"], keysPage.Selected.Properties.Take(5).Select(p => p.Value));
 		Assert.Matches("^[0-9a-f]{6}\\.\\.\\.[0-9a-f]{6}$", keysPage.Selected.Properties[5].Value);
 
 		keysPage.NavigateCertificateCommand.Execute(keys[0].CertificateId).Subscribe();
-		certificates = Assert.IsType<CertificatesViewModel>(Main.CurrentPage);
+		certificates = Assert.IsType<CertificatesViewModel>(TestApp.Main.CurrentPage);
 		Assert.Equal(keys[0].CertificateId, certificates.Selected!.CertificateId);
 	}
 
 	[AvaloniaFact]
 	public async Task Sync_status_checks_go_to_cards_of_connected_providers_and_providers_that_need_them()
 	{
-		await TestApp.WaitFor(() => Context.GetAllProviders().Length > 0);
+		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
 		var client = TestApp.Client();
 		try
 		{
@@ -84,10 +81,10 @@ public class CardDataTests
 			client.Patch("/providers/1", new { SyncStatusCheckRequired = false });
 
 			// The hourly check waits for its hour.
-			Context.CheckSyncRequired(false);
+			TestApp.Context.CheckSyncRequired(false);
 			Assert.False(client.Read<SyncFlag>(online).SyncStatusCheckRequired);
 
-			Context.CheckSyncRequired(true);
+			TestApp.Context.CheckSyncRequired(true);
 			Assert.True(client.Read<SyncFlag>(online).SyncStatusCheckRequired);
 			Assert.False(client.Read<SyncFlag>(offline).SyncStatusCheckRequired);
 			Assert.True(client.Read<SyncFlag>("/providers/1").SyncStatusCheckRequired);

@@ -12,19 +12,16 @@ namespace CloudSignerNg.Tests;
 
 public class CardsTests
 {
-	private static MainWindowViewModel Main => (MainWindowViewModel)ServicesRegistry.ServiceProvider.GetService<IMainModel>()!;
-	private static ICloudSignerContext Context => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!;
-
 	private static CarouselCardViewModel Tile(string path) =>
-		Main.Cards.OfType<CarouselCardViewModel>().SingleOrDefault(c => c.Card.NodePath == path);
+		TestApp.Main.Cards.OfType<CarouselCardViewModel>().SingleOrDefault(c => c.Card.NodePath == path);
 
 	/// <summary>Adds a card through the add-card page with the given code; returns the page.</summary>
 	private static async Task<AddNewCardViewModel> AddCard(string ott)
 	{
-		await TestApp.WaitFor(() => Context.GetAllProviders().Length > 0);
-		Main.ChangeView("About");
-		Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
-		var page = Assert.IsType<AddNewCardViewModel>(Main.CurrentPage);
+		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		TestApp.Main.ChangeView("About");
+		TestApp.Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
+		var page = Assert.IsType<AddNewCardViewModel>(TestApp.Main.CurrentPage);
 		page.SelectedProvider = page.Providers.Single(p => p.Name == "Cloud provider");
 		page.OttCode = ott;
 		page.OttComplete = true;
@@ -40,19 +37,19 @@ public class CardsTests
 		var path = CardShownBy(page).NodePath;
 		page.CreateCardCommand.Execute().Subscribe();
 		await TestApp.WaitFor(() => Tile(path) != null);
-		Main.OnCardSelected(Tile(path));
+		TestApp.Main.OnCardSelected(Tile(path));
 		return path;
 	}
 
 	private static Card CardShownBy(AddNewCardViewModel page) =>
-		Context.GetAllCards().Single(c => DataUtil.Shorten(c.SerialNumber, 4) == page.SerialNumber);
+		TestApp.Context.GetAllCards().Single(c => DataUtil.Shorten(c.SerialNumber, 4) == page.SerialNumber);
 
 	[AvaloniaFact]
 	public async Task Add_card_creates_it_at_the_provider_and_returns_to_the_cards_view()
 	{
-		await TestApp.WaitFor(() => Context.GetAllProviders().Length > 0);
-		Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
-		var page = Assert.IsType<AddNewCardViewModel>(Main.CurrentPage);
+		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		TestApp.Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
+		var page = Assert.IsType<AddNewCardViewModel>(TestApp.Main.CurrentPage);
 		page.SelectedProvider = page.Providers.Single(p => p.Name == "Offline provider");
 		Assert.False(page.OttEnabled);
 
@@ -63,7 +60,7 @@ public class CardsTests
 		Assert.Equal(2, card.Keys.Length);
 
 		page.CreateCardCommand.Execute().Subscribe();
-		Assert.IsType<CardViewModel>(Main.CurrentPage);
+		Assert.IsType<CardViewModel>(TestApp.Main.CurrentPage);
 		Assert.NotNull(Tile(card.NodePath));
 		Assert.True(page.Initial);
 	}
@@ -83,13 +80,13 @@ public class CardsTests
 	public async Task Card_page_inserts_renames_and_deletes_the_selected_card()
 	{
 		var path = await AddedCard();
-		var page = Assert.IsType<CardViewModel>(Main.CurrentPage);
+		var page = Assert.IsType<CardViewModel>(TestApp.Main.CurrentPage);
 		Assert.Equal(path, page.Card!.NodePath);
 		Assert.Equal("Cloud provider", page.Properties[2].Value);
 
 		page.ToggleCardCommand.Execute().Subscribe();
 		Assert.True(page.CardInserted);
-		Assert.Contains(Context.GetAllReaders(), r => r.Card == path);
+		Assert.Contains(TestApp.Context.GetAllReaders(), r => r.Card == path);
 		await TestApp.WaitFor(() => Tile(path).Inserted);
 		page.ToggleCardCommand.Execute().Subscribe();
 		Assert.False(page.CardInserted);

@@ -24,7 +24,7 @@ public class ExitTests
 
 		// The server has ended, and the monitor does not start it again.
 		Assert.Empty(TestApp.RepoServers());
-		await Task.Delay(1500);
+		await Task.Delay(1500, TestContext.Current.CancellationToken);
 		Assert.Empty(TestApp.RepoServers());
 	}
 }

@@ -9,13 +9,11 @@ namespace CloudSignerNg.Tests;
 
 public class StartTests
 {
-	private static ITrayViewModel Tray => ServicesRegistry.ServiceProvider.GetService<ITrayViewModel>()!;
-
 	[AvaloniaFact]
 	public async Task Start_connects_to_the_started_repository_and_the_tray_follows_its_providers()
 	{
 		// The seed holds a disconnected provider.
-		await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.ProviderDisconnected);
+		await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.ProviderDisconnected);
 		Assert.Contains("Offline provider", ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!
 			.GetAllProviders().Select(p => p.Name));
 
@@ -23,14 +21,14 @@ public class StartTests
 		try
 		{
 			client.Patch("/providers/2", new { Disconnected = false });
-			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.Normal);
+			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.Normal);
 			var tooBig = "/cards/" + client.GetNewNodeId("/cards");
 			client.Create(tooBig, new Card { Label = "Too big", Provider = "/providers/1", SyncStatus = SyncStatus.SynchronizationIsTooBig });
-			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.AttentionRequired);
+			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.AttentionRequired);
 			client.Delete<Card>(tooBig);
-			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.Normal);
+			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.Normal);
 			client.Patch("/providers/2", new { Disconnected = true });
-			await TestApp.WaitFor(() => Tray.AppState == CloudSignerState.ProviderDisconnected);
+			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.ProviderDisconnected);
 		}
 		finally
 		{

@@ -6,6 +6,9 @@ using Avalonia.Threading;
 using System.Diagnostics;
 using System.Reflection;
 using CloudSigner.RepoClient;
+using CloudSignerNg.Interfaces;
+using CloudSignerNg.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using CloudSignerNg.Tests;
 
 [assembly: AvaloniaTestApplication(typeof(TestApp))]
@@ -37,6 +40,10 @@ public static class TestApp
 			.First(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(builder, Lifetime);
 		return builder;
 	}
+
+	public static MainWindowViewModel Main => (MainWindowViewModel)ServicesRegistry.ServiceProvider.GetService<IMainModel>()!;
+	public static ICloudSignerContext Context => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!;
+	internal static ITrayViewModel Tray => ServicesRegistry.ServiceProvider.GetService<ITrayViewModel>()!;
 
 	/// <summary>The RepoServer processes started from this folder.</summary>
 	public static Process[] RepoServers() => Process.GetProcesses()
