@@ -118,7 +118,7 @@ public sealed partial class ProviderStandIn
 			return;
 		}
 
-		if (!SetState(path, State.Pending))
+		if (!StillRunning(path) || !SetState(path, State.Pending))
 			return;
 		await Task.Delay(Step);
 		if (!StillRunning(path) || !SetState(path, State.Processing))
