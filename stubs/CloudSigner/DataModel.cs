@@ -90,6 +90,9 @@ public class Provider : RepoNode
 	public int MaxHashCount { get; set; } = 1;
 	public bool Disconnected { get; set; }
 	public bool NeedsSynchronization { get; set; }
+
+	/// <summary>Lists of providers show the name.</summary>
+	public override string ToString() => Name;
 }
 
 public class Reader : RepoNode

@@ -1,4 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using CloudSignerNg.Views;
 using CloudSigner.DataModel;
 using CloudSignerNg.Interfaces;
 using CloudSignerNg.ViewModels;
@@ -12,6 +15,7 @@ public class CardDataTests
 	public async Task Synchronize_fills_the_seeded_card_that_needs_it_after_a_refused_code()
 	{
 		await TestApp.WaitFor(() => TestApp.Main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == "/cards/1"));
+		await TestApp.Settle();
 		var tile = TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1");
 		Assert.True(tile.NeedsSynchronization);
 		TestApp.Main.OnCardSelected(tile);
@@ -29,8 +33,15 @@ public class CardDataTests
 			Assert.Equal(refused, sync.TransactionError);
 			Assert.Equal(refused ? "The one-time code was refused" : "", sync.ErrorMessage);
 			Assert.Equal(refused, sync.SerialNumber == "");
+			var view = new Window { Content = new SynchronizeCardView { DataContext = sync } };
+			view.Show();
+			var texts = view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+			Assert.Equal(!refused, sync.SerialNumber != "" && texts.Contains(sync.SerialNumber) && texts.Contains(sync.Label));
+			view.Close();
 			sync.SynchronizeCardCommand.Execute().Subscribe();
 			card = Assert.IsType<CardViewModel>(TestApp.Main.CurrentPage);
+			// After a refused code the link is offered again.
+			Assert.Equal(refused, card.NeedsSynchronization);
 		}
 		await TestApp.WaitFor(() => !TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == "/cards/1").NeedsSynchronization);
 		Assert.Equal(SyncStatus.Synchronized, TestApp.Context.GetAllCards().Single(c => c.NodePath == "/cards/1").SyncStatus);

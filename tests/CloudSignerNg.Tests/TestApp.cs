@@ -63,6 +63,13 @@ public static class TestApp
 		}
 	}
 
+	/// <summary>Lets the program take in the repository changes still queued.</summary>
+	public static Task Settle()
+	{
+		var end = DateTime.UtcNow.AddSeconds(1);
+		return WaitFor(() => DateTime.UtcNow > end);
+	}
+
 	public static void RunJobs() => Dispatcher.UIThread.RunJobs();
 
 	/// <summary>A second client to the same repository, as the other programs on the machine are.</summary>

@@ -97,9 +97,9 @@ public class CardViewModel : ViewModelBase, ICardViewModel
         Properties = properties;
 
         CardInserted = context.IsVirtualCardInserted(_card);
-        // This reads the passed card, not the refreshed _card, so the flag follows the caller's
-        // copy; only the two changed-data errors count as needing synchronization.
-        NeedsSynchronization = card.SyncStatus == SyncStatus.SyncError_CardChanged || card.SyncStatus == SyncStatus.SyncError_DataBlockChanged;
+        // This reads the refreshed _card, so the flag follows the repository; only the two
+        // changed-data errors count as needing synchronization.
+        NeedsSynchronization = _card.SyncStatus == SyncStatus.SyncError_CardChanged || _card.SyncStatus == SyncStatus.SyncError_DataBlockChanged;
         this.RaisePropertyChanged(nameof(Card));
     }
 
