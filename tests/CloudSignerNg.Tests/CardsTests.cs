@@ -114,6 +114,16 @@ public class CardsTests
 		window.Close();
 	}
 
+	[AvaloniaFact]
+	public void A_card_missing_from_the_repository_is_shown_as_given()
+	{
+		var page = (CardViewModel)ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("Card")!;
+		page.Update(new Card { NodePath = "/cards/gone", Label = "Gone", Provider = "/providers/9", SyncStatus = SyncStatus.SyncError_DataBlockChanged });
+		Assert.Equal(["Gone", "", ""], page.Properties.Select(p => p.Value));
+		Assert.True(page.NeedsSynchronization);
+		Assert.False(page.CardInserted);
+	}
+
 	private static Button YesButton() => TestApp.Lifetime.Windows.SelectMany(w => w.GetVisualDescendants()).OfType<Button>()
 		.FirstOrDefault(b => Equals(b.Content, Localizer.Localizer.Instance["CardViewModel_DeleteCard_Yes"]));
 }
