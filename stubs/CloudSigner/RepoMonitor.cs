@@ -141,14 +141,7 @@ public class RepoMonitor
 		});
 	}
 
-	private void Raise(RepoEvent repoEvent)
-	{
-		var capturedContext = context;
-		if (capturedContext != null)
-			capturedContext.Post(_ => RepoEventHandler?.Invoke(repoEvent), null);
-		else
-			RepoEventHandler?.Invoke(repoEvent);
-	}
+	private void Raise(RepoEvent repoEvent) => context.PostOrRun(() => RepoEventHandler?.Invoke(repoEvent));
 
 	// The dotnet host running this process if there is one, else the one on the PATH.
 	private static string DotnetHost()

@@ -243,11 +243,7 @@ public class RpcRepoClient : IRpcRepoClient
 			}
 			if (change == null)
 				continue;
-			var capturedContext = context;
-			if (capturedContext != null)
-				capturedContext.Post(_ => SubscriberHandler?.Invoke(change), null);
-			else
-				SubscriberHandler?.Invoke(change);
+			context.PostOrRun(() => SubscriberHandler?.Invoke(change));
 		}
 	}
 

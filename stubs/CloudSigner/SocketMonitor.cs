@@ -13,11 +13,18 @@ internal sealed class SocketMonitor : ISocketMonitor
 {
 	public event Action<ISocketMonitor.SocketEvent> SocketEventHandler;
 
-	internal void Raise(ISocketMonitor.SocketEvent socketEvent, SynchronizationContext context)
+	internal void Raise(ISocketMonitor.SocketEvent socketEvent, SynchronizationContext context) =>
+		context.PostOrRun(() => SocketEventHandler?.Invoke(socketEvent));
+}
+
+internal static class ContextExtensions
+{
+	/// <summary>Runs the action on the context when there is one, else here.</summary>
+	internal static void PostOrRun(this SynchronizationContext context, Action action)
 	{
 		if (context != null)
-			context.Post(_ => SocketEventHandler?.Invoke(socketEvent), null);
+			context.Post(_ => action(), null);
 		else
-			SocketEventHandler?.Invoke(socketEvent);
+			action();
 	}
 }

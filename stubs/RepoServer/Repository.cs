@@ -93,9 +93,6 @@ public sealed class Repository
 			}
 			return Ok();
 		}
-		if (request.Op == RepoOp.Shutdown)
-			return Ok();
-
 		var path = Normalize(request.Path);
 		var below = path == "/" ? "/" : path + "/";
 		switch (request.Op)
