@@ -81,14 +81,12 @@ public class CardDataTests
 	[AvaloniaFact]
 	public async Task Sync_status_checks_go_to_cards_of_connected_providers_and_providers_that_need_them()
 	{
-		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 		var client = TestApp.Client();
 		try
 		{
-			var online = "/cards/" + client.GetNewNodeId("/cards");
-			client.Create(online, new Card { Label = "Online", Provider = "/providers/1" });
-			var offline = "/cards/" + client.GetNewNodeId("/cards");
-			client.Create(offline, new Card { Label = "Offline", Provider = "/providers/2" });
+			var online = TestApp.CreateCard(client, new Card { Label = "Online", Provider = "/providers/1" });
+			var offline = TestApp.CreateCard(client, new Card { Label = "Offline", Provider = "/providers/2" });
 			client.Patch("/providers/1", new { SyncStatusCheckRequired = false });
 
 			// The hourly check waits for its hour.

@@ -18,7 +18,7 @@ public class CardsTests
 	/// <summary>Adds a card through the add-card page with the given code; returns the page.</summary>
 	private static async Task<AddNewCardViewModel> AddCard(string ott)
 	{
-		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 		TestApp.Main.ChangeView("About");
 		TestApp.Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
 		var page = Assert.IsType<AddNewCardViewModel>(TestApp.Main.CurrentPage);
@@ -47,7 +47,7 @@ public class CardsTests
 	[AvaloniaFact]
 	public async Task Add_card_creates_it_at_the_provider_and_returns_to_the_cards_view()
 	{
-		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 		TestApp.Main.Cards.OfType<CarouselAddCardViewModel>().Single().OnAddCardCommand.Execute().Subscribe();
 		var page = Assert.IsType<AddNewCardViewModel>(TestApp.Main.CurrentPage);
 		page.SelectedProvider = page.Providers.Single(p => p.Name == "Offline provider");

@@ -14,7 +14,7 @@ public class MainWindowTests
 	public async Task Tray_pages_open_one_main_window_whose_carousel_follows_the_repository()
 	{
 		var tray = (TrayViewModel)ServicesRegistry.ServiceProvider.GetService<ITrayViewModel>()!;
-		await TestApp.WaitFor(() => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 
 		tray.SettingsCommand.Execute().Subscribe();
 		var window = Assert.IsType<MainWindow>(TestApp.Lifetime.MainWindow);
@@ -31,10 +31,9 @@ public class MainWindowTests
 		Assert.Contains(main.Cards, c => c is CarouselAddCardViewModel);
 
 		var client = TestApp.Client();
-		var path = "/cards/" + client.GetNewNodeId("/cards");
 		try
 		{
-			client.Create(path, new Card { Label = "Live card", SerialNumber = "0123456789ABCDEF", Provider = "/providers/1" });
+			var path = TestApp.CreateCard(client, new Card { Label = "Live card", SerialNumber = "0123456789ABCDEF", Provider = "/providers/1" });
 			await TestApp.WaitFor(() => main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == path));
 			var tile = main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == path);
 			Assert.Equal(("Live card", "0123...CDEF", "Cloud provider", false), (tile.UserName, tile.Hash, tile.Provider, tile.Inserted));

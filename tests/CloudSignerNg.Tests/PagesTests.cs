@@ -18,7 +18,7 @@ public class PagesTests
 	[AvaloniaFact]
 	public async Task About_lists_versions_and_providers_and_offers_the_licence_only_when_it_exists()
 	{
-		await TestApp.WaitFor(() => ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 		var about = (AboutViewModel)ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("About")!;
 		about.OnShow();
 

@@ -10,12 +10,11 @@ public class SignRulesTests
 	[AvaloniaFact]
 	public async Task Finishing_and_closing_set_each_signatures_state_and_keep_only_applied_transactions_with_failures()
 	{
-		await TestApp.WaitFor(() => TestApp.Context.GetAllProviders().Length > 0);
+		await TestApp.Connected();
 		var client = TestApp.Client();
 		try
 		{
-			var card = "/cards/" + client.GetNewNodeId("/cards");
-			client.Create(card, new Card { Label = "Rules", Provider = "/providers/1" });
+			var card = TestApp.CreateCard(client, new Card { Label = "Rules", Provider = "/providers/1" });
 			string[] signatures = [card + "/signatures/1", card + "/signatures/2"];
 			foreach (var signature in signatures)
 				client.Create(signature, new Signature { State = State.Applying, Card = card });

@@ -49,13 +49,19 @@ public class SignTests : IDisposable
 
 	private static SignatureWindow Window() => TestApp.Lifetime.Windows.OfType<SignatureWindow>().SingleOrDefault();
 
+	/// <summary>Waits for the signing window to open.</summary>
+	private static async Task<SignatureWindow> Opened()
+	{
+		await TestApp.WaitFor(() => Window() != null);
+		return Window();
+	}
+
 	[AvaloniaFact]
 	public async Task A_request_opens_the_signing_window_and_the_code_signs_it()
 	{
 		var card = await CardsTests.AddedCard();
 		var request = Request(card, "hello");
-		await TestApp.WaitFor(() => Window() != null);
-		var window = Window();
+		var window = await Opened();
 		var model = (SignTransactionWindowViewModel)window.DataContext!;
 		var signature = Assert.Single(model.Signatures);
 		Assert.Equal("2cf24d...8b9824", signature.HashShort);
@@ -87,8 +93,7 @@ public class SignTests : IDisposable
 	{
 		var card = await CardsTests.AddedCard();
 		var request = Request(card, "refused");
-		await TestApp.WaitFor(() => Window() != null);
-		var window = Window();
+		var window = await Opened();
 
 		// Code 1 comes from the provider; code 9 is set on the transaction before the provider answers.
 		var model = await Commit(window, "000000");
@@ -122,8 +127,7 @@ public class SignTests : IDisposable
 	{
 		var card = await CardsTests.AddedCard();
 		var request = Request(card, "cancel");
-		await TestApp.WaitFor(() => Window() != null);
-		Window().Close();
+		(await Opened()).Close();
 		Assert.Equal("Canceled", await Result(request));
 		Assert.Equal(1, request.ExitCode);
 	}
@@ -138,10 +142,10 @@ public class SignTests : IDisposable
 		{
 			var card = await CardsTests.AddedCard();
 			var first = Request(card, "first");
-			await TestApp.WaitFor(() => Window() != null);
+			var window = await Opened();
 			var client = TestApp.Client();
 			var created = Created(client);
-			var model = await Commit(Window(), "123456");
+			var model = await Commit(window, "123456");
 			Assert.True(model.MultiSign);
 			await TestApp.WaitFor(() => created.Count > 0);
 			Assert.Equal("STT123456", client.Read<SignTransaction>(created[0]).Authorization);
@@ -150,8 +154,7 @@ public class SignTests : IDisposable
 			Assert.Equal("Done", await Result(first));
 
 			var second = Request(card, "second");
-			await TestApp.WaitFor(() => Window() != null);
-			model = (SignTransactionWindowViewModel)Window().DataContext!;
+			model = (SignTransactionWindowViewModel)(await Opened()).DataContext!;
 			Assert.False(model.ShowOtt);
 			Assert.True(model.ManualCommitActive);
 			Assert.Equal("Done", await Result(second));
@@ -183,8 +186,7 @@ public class SignTests : IDisposable
 		var model = await Commit(window, "123456");
 		await TestApp.WaitFor(() => model.IsDone);
 		window.Close();
-		await TestApp.WaitFor(() => Window() != null);
-		model = await Commit(Window(), "123456");
+		model = await Commit(await Opened(), "123456");
 		Assert.Single(model.Signatures);
 		await TestApp.WaitFor(() => model.IsDone);
 		Window().Close();

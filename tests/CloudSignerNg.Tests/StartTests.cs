@@ -22,8 +22,7 @@ public class StartTests
 		{
 			client.Patch("/providers/2", new { Disconnected = false });
 			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.Normal);
-			var tooBig = "/cards/" + client.GetNewNodeId("/cards");
-			client.Create(tooBig, new Card { Label = "Too big", Provider = "/providers/1", SyncStatus = SyncStatus.SynchronizationIsTooBig });
+			var tooBig = TestApp.CreateCard(client, new Card { Label = "Too big", Provider = "/providers/1", SyncStatus = SyncStatus.SynchronizationIsTooBig });
 			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.AttentionRequired);
 			client.Delete<Card>(tooBig);
 			await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.Normal);

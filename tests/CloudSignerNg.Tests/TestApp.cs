@@ -72,6 +72,17 @@ public static class TestApp
 
 	public static void RunJobs() => Dispatcher.UIThread.RunJobs();
 
+	/// <summary>Waits until the program has connected and read the providers.</summary>
+	public static Task Connected() => WaitFor(() => Context.GetAllProviders().Length > 0);
+
+	/// <summary>Writes the card as a new node of /cards; returns its path.</summary>
+	public static string CreateCard(RpcRepoClient client, CloudSigner.DataModel.Card card)
+	{
+		var path = "/cards/" + client.GetNewNodeId("/cards");
+		client.Create(path, card);
+		return path;
+	}
+
 	/// <summary>A second client to the same repository, as the other programs on the machine are.</summary>
 	public static RpcRepoClient Client()
 	{
