@@ -704,8 +704,9 @@ namespace CloudSignerNg
     }
 
     /// <summary>
-    /// Returns false only when the signature should be retried later: no context, an unknown card,
-    /// no desktop lifetime, or an open window that refused it. A rejected card counts as handled.
+    /// Returns false only when the signature should be retried later: no application yet, no
+    /// context, an unknown card, no desktop lifetime, or an open window that refused it. A rejected
+    /// card counts as handled.
     /// </summary>
     private static bool OnNewSignature(Signature signature)
     {
@@ -713,9 +714,9 @@ namespace CloudSignerNg
       if (signature.State != State.New)
         return result;
       
-      // Cannot handle if main window is still not created
+      // Cannot handle if main window is still not created; retried later
       if (Avalonia.Application.Current == null)
-        return result;
+        return false;
       
       if (Avalonia.Application.Current.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
       {

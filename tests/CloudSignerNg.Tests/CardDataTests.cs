@@ -76,6 +76,18 @@ public class CardDataTests
 		keysPage.NavigateCertificateCommand.Execute(keys[0].CertificateId).Subscribe();
 		certificates = Assert.IsType<CertificatesViewModel>(TestApp.Main.CurrentPage);
 		Assert.Equal(keys[0].CertificateId, certificates.Selected!.CertificateId);
+
+		// A card without keys empties both pages.
+		var client = TestApp.Client();
+		var bare = TestApp.CreateCard(client, new Card { Label = "No keys", Provider = "/providers/1" });
+		await TestApp.WaitFor(() => TestApp.Main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == bare));
+		var tile = TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == bare);
+		certificates.OnCardSelected(tile);
+		keysPage.OnCardSelected(tile);
+		Assert.Equal((0, null), (certificates.Certificates.Count, certificates.Selected));
+		Assert.Equal((0, null), (keysPage.Keys.Count, keysPage.Selected));
+		client.Delete<Card>(bare);
+		client.Disconnect();
 	}
 
 	[AvaloniaFact]

@@ -77,6 +77,51 @@ public class CardsTests
 	}
 
 	[AvaloniaFact]
+	public async Task A_canceled_transaction_lets_the_add_and_synchronize_pages_start_again()
+	{
+		await TestApp.Connected();
+		var client = TestApp.Client();
+		try
+		{
+			var created = TestApp.Created(client, "/data_transactions/");
+			var add = await AddCard("000000");
+			await TestApp.WaitFor(() => created.Count == 1);
+			client.Patch(created[0], new { State = "Canceled" });
+			await TestApp.WaitFor(() => !add.TransactionError);
+			Assert.False(add.TransactionInProgress);
+			Assert.True(add.OttEnabled);
+
+			var path = TestApp.CreateCard(client, new Card { Label = "Changed", Provider = "/providers/1", SyncStatus = SyncStatus.SyncError_CardChanged });
+			await TestApp.WaitFor(() => Tile(path) != null);
+			TestApp.Main.OnCardSelected(Tile(path));
+			((CardViewModel)TestApp.Main.CurrentPage).SynchronizeCardCommand.Execute().Subscribe();
+			var sync = Assert.IsType<SynchronizeCardViewModel>(TestApp.Main.CurrentPage);
+			foreach (var ott in new[] { "000000", "123456" })
+			{
+				sync.OttCode = ott;
+				sync.OttComplete = true;
+				sync.SynchronizeCardCommand.Execute().Subscribe();
+				Assert.Same(sync, TestApp.Main.CurrentPage);
+				await TestApp.WaitFor(() => sync.TransactionDone);
+				if (ott == "000000")
+				{
+					await TestApp.WaitFor(() => created.Count == 2);
+					client.Patch(created[1], new { State = "Canceled" });
+					await TestApp.WaitFor(() => !sync.TransactionError);
+					Assert.False(sync.TransactionInProgress);
+				}
+			}
+			Assert.False(sync.TransactionError);
+			sync.SynchronizeCardCommand.Execute().Subscribe();
+			client.Delete<Card>(path);
+		}
+		finally
+		{
+			client.Disconnect();
+		}
+	}
+
+	[AvaloniaFact]
 	public async Task Card_page_inserts_renames_and_deletes_the_selected_card()
 	{
 		var path = await AddedCard();
@@ -101,9 +146,12 @@ public class CardsTests
 		TestApp.RunJobs();
 		var name = window.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "CardName");
 		name.Text = "Renamed card";
+		var raised = new List<string>();
+		Tile(path).PropertyChanged += (_, e) => raised.Add(e.PropertyName!);
 		var change = window.GetVisualDescendants().OfType<Button>().Single(b => b.IsDefault);
 		change.Command!.Execute(change.CommandParameter);
 		await TestApp.WaitFor(() => Tile(path).UserName == "Renamed card");
+		Assert.Contains(nameof(CarouselCardViewModel.UserName), raised);
 		Assert.Equal("Renamed card", page.Properties[0].Value);
 
 		// Delete after the confirm box.

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Avalonia.Headless.XUnit;
+using CloudSigner.Configuration;
 using CloudSigner.DataModel;
 using CloudSignerNg.Interfaces;
 using CloudSignerNg.Models;
@@ -35,17 +36,7 @@ public class SignTests : IDisposable
 		return request.StandardOutput.ReadToEnd().Trim().Split('\n')[^1];
 	}
 
-	/// <summary>The paths of the sign transactions created from now on.</summary>
-	private static List<string> Created(CloudSigner.RepoClient.RpcRepoClient client)
-	{
-		var created = new List<string>();
-		client.SubscriberHandler += change =>
-		{
-			if (change.TypeOfChange == ChangeType.Create && change.Subject.Contains("/sign_transactions/"))
-				created.Add(change.Subject);
-		};
-		return created;
-	}
+	private static List<string> Created(CloudSigner.RepoClient.RpcRepoClient client) => TestApp.Created(client, "/sign_transactions/");
 
 	private static SignatureWindow Window() => TestApp.Lifetime.Windows.OfType<SignatureWindow>().SingleOrDefault();
 
@@ -120,6 +111,57 @@ public class SignTests : IDisposable
 		await TestApp.WaitFor(() => model.IsDone);
 		Assert.Equal("Done", await Result(request));
 		window.Close();
+	}
+
+	[AvaloniaFact]
+	public async Task Error_code_7_finishes_the_transaction_and_marks_its_signatures()
+	{
+		var card = await CardsTests.AddedCard();
+		var request = Request(card, "seven");
+		var window = await Opened();
+		var client = TestApp.Client();
+		try
+		{
+			var created = Created(client);
+			var model = await Commit(window, "123456");
+			await TestApp.WaitFor(() => created.Count > 0);
+			client.Patch(created[0], new { State = "Error", Error = new Error { Code = 7, Description = "Confirm" } });
+			await TestApp.WaitFor(() => model.IsError);
+			Assert.Equal(State.Error, Assert.Single(model.Signatures).State);
+			Assert.Equal("Error", await Result(request));
+		}
+		finally
+		{
+			client.Disconnect();
+		}
+		window.Close();
+	}
+
+	[AvaloniaFact]
+	public async Task Closing_the_window_during_the_countdown_commits_nothing()
+	{
+		var settings = ServicesRegistry.ServiceProvider.GetService<ICloudSignerConfig>()!.Settings;
+		var card = await CardsTests.AddedCard();
+		ServicesRegistry.ServiceProvider.GetService<ICacheService>()!.CacheOtt(card, "123456");
+		settings.AutoCommitTime = 1;
+		var client = TestApp.Client();
+		try
+		{
+			var created = Created(client);
+			var request = Request(card, "countdown");
+			var window = await Opened();
+			Assert.True(((SignTransactionWindowViewModel)window.DataContext!).ManualCommitActive);
+			window.Close();
+			Assert.Equal("Canceled", await Result(request));
+			await TestApp.Settle();
+			await TestApp.Settle();
+			Assert.Empty(created);
+		}
+		finally
+		{
+			settings.AutoCommitTime = 6;
+			client.Disconnect();
+		}
 	}
 
 	[AvaloniaFact]

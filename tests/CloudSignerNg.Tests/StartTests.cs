@@ -14,6 +14,7 @@ public class StartTests
 	{
 		// The seed holds a disconnected provider.
 		await TestApp.WaitFor(() => TestApp.Tray.AppState == CloudSignerState.ProviderDisconnected);
+		Assert.NotNull(ServicesRegistry.ServiceProvider.GetService<IRepoClientService>());
 		Assert.Contains("Offline provider", ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()!
 			.GetAllProviders().Select(p => p.Name));
 

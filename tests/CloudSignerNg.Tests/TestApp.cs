@@ -83,6 +83,18 @@ public static class TestApp
 		return path;
 	}
 
+	/// <summary>The paths of the nodes created from now on whose path holds the given part.</summary>
+	public static List<string> Created(RpcRepoClient client, string part)
+	{
+		var created = new List<string>();
+		client.SubscriberHandler += change =>
+		{
+			if (change.TypeOfChange == CloudSigner.DataModel.ChangeType.Create && change.Subject.Contains(part))
+				created.Add(change.Subject);
+		};
+		return created;
+	}
+
 	/// <summary>A second client to the same repository, as the other programs on the machine are.</summary>
 	public static RpcRepoClient Client()
 	{

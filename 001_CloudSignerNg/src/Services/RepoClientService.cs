@@ -14,10 +14,9 @@ namespace CloudSignerNg.Services
 		private List<RepoNode> nodes = [];
 
 		/// <summary>
-		/// The private constructor means instances can only come from reflection-based creation
-		/// such as the DI container.
+		/// Public, so the DI container can create the singleton.
 		/// </summary>
-		private RepoClientService()
+		public RepoClientService()
 		{
 		}
 

@@ -197,8 +197,9 @@ namespace CloudSignerNg.ViewModels
             }
             else if (transaction.State == State.Canceled)
             {
-                // A canceled transaction is ignored in place: Initialize resets the fields but
-                // leaves _transaction set.
+                // A canceled transaction is dropped and the form reset, so a new one can be started.
+                _transaction = null;
+                this.RaisePropertyChanged(nameof(TransactionInProgress));
                 Initialize();
             }
             else if (transaction.State == State.Error)

@@ -21,9 +21,9 @@ public class CarouselCardViewModel : BaseCarouselCardViewModel, ICarouselCardVie
     private bool _inserted;
     private bool _needsSynchronization;
 
-    public string UserName { get; set; } = "";
-    public string Hash { get; set; } = "";
-    public string Provider { get; set; } = "";
+    public string UserName { get; set => this.RaiseAndSetIfChanged(ref field, value); } = "";
+    public string Hash { get; set => this.RaiseAndSetIfChanged(ref field, value); } = "";
+    public string Provider { get; set => this.RaiseAndSetIfChanged(ref field, value); } = "";
 
     public CarouselCardViewModel(INavigation navigation, Card card, RepoSnapshot snapshot)
     {
@@ -77,7 +77,7 @@ public class CarouselCardViewModel : BaseCarouselCardViewModel, ICarouselCardVie
 
     private void IntUpdate(Card card, RepoSnapshot snapshot)
     {
-        _card    = card;
+        Card     = card;
         UserName = card.Label;
         // Only a shortened form of the serial number is shown on the tile.
         Hash = DataUtil.Shorten(card.SerialNumber, 4);

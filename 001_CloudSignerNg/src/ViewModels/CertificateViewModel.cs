@@ -170,8 +170,8 @@ namespace CloudSignerNg.ViewModels
                         // RawData holds the DER encoding of the certificate.
                         var certContent = _x506Certificate.RawData;
                         certFileStream.Write(certContent, 0, certContent.Length);
-                        // The previewer starts while the stream is still open; the write has
-                        // already been made before the call.
+                        // Flushed first, so the previewer finds the whole certificate on disk.
+                        certFileStream.Flush();
                         System.Diagnostics.Process.Start("qlmanage", new[] { "-p", filename });
                     }
                 }
@@ -184,9 +184,10 @@ namespace CloudSignerNg.ViewModels
 
         private static string GetTempFilePathWithExtension(string extension)
         {
-            // GetTempFileName creates an empty file under the returned name, but only the name
-            // with the changed extension is used afterwards.
+            // GetTempFileName creates an empty file under the returned name; only the name with the
+            // changed extension is used afterwards, so the empty file is removed.
             var path = Path.GetTempFileName();
+            File.Delete(path);
             return Path.ChangeExtension(path, extension);
         }
         

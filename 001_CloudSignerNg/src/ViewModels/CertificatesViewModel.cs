@@ -45,7 +45,7 @@ public class CertificatesViewModel : ViewModelBase, ICertificatesViewModel
         try
         {
             var certs = new System.Collections.ObjectModel.ObservableCollection<CertificateViewModel>();
-            // With no keys the old list stays, and with no new certificates nothing is selected.
+            // With no keys the list is emptied, and with no new certificates nothing is selected.
             if (cardModel.Card.Keys is not null)
             {
                 // 1. Load signature certificates
@@ -53,10 +53,10 @@ public class CertificatesViewModel : ViewModelBase, ICertificatesViewModel
                 {
                     certs.Add(new CertificateViewModel(key));
                 }
-                // Assigned before the cache lookup, which searches Certificates, so the lookup
-                // sees the new list.
-                Certificates = certs;
             }
+            // Assigned before the cache lookup, which searches Certificates, so the lookup
+            // sees the new list.
+            Certificates = certs;
 
             if (certs.Count > 0)
             {
@@ -65,6 +65,10 @@ public class CertificatesViewModel : ViewModelBase, ICertificatesViewModel
 
                 // 2.1. Apply selected
                 OnCertificateSelected(foundCert ?? certs[0]);
+            }
+            else
+            {
+                Selected = null;
             }
         }
         catch(Exception ex)

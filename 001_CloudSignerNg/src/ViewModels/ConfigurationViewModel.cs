@@ -186,9 +186,13 @@ namespace CloudSignerNg.ViewModels
                     settings.HideWindowAfterSuccessfulSign = HideWindowAfterSuccessfulSign;
                     settings.VerifyIfDataIsUpToDate = VerifyIfDataIsUpToDate;
                     settings.SessionOTT = SessionOTT;
+                    // "system" is kept while the language shown is still the one it stands for.
+                    var systemLanguage = Languages.FirstOrDefault(v => v.Code.CompareTo(CultureInfo.CurrentCulture.Name) == 0);
+                    var followsSystem = settings.Culture.CompareTo(Localizer.Localizer.SystemCulture) == 0 &&
+                                        _currentLanguage == (systemLanguage != null ? Languages.IndexOf(systemLanguage) : 0);
                     // The language index has no lower bound check here; it only ever comes from
                     // SelectCulture or from the bound selector.
-                    if( _currentLanguage < _languages.Count)
+                    if( _currentLanguage < _languages.Count && !followsSystem)
                     {
                         settings.Culture = _languages[_currentLanguage].Code;
                     }

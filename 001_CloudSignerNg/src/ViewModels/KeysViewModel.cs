@@ -44,16 +44,16 @@ namespace CloudSignerNg.ViewModels
             try
             {
                 var dataList = new ObservableCollection<KeyViewModel>();
-                // When the card has no keys, the old list stays in place and nothing is selected.
+                // When the card has no keys, the list is emptied and nothing is selected.
                 if (cardModel.Card.Keys != null)
                 {
                     foreach (var key in cardModel.Card.Keys)
                     {
                         dataList.Add(new KeyViewModel(key));
                     }
-
-                    Keys = dataList;
                 }
+
+                Keys = dataList;
 
                 if (dataList.Count > 0)
                 {
@@ -61,6 +61,10 @@ namespace CloudSignerNg.ViewModels
                     // key is used when none is cached.
                     var item = FindSelectedKeyByCache();
                     OnKeySelected(item == null ? dataList[0] : item);
+                }
+                else
+                {
+                    Selected = null;
                 }
             }
             catch (Exception ex)

@@ -357,6 +357,9 @@ namespace CloudSignerNg.ViewModels
             if (State == State.Done)
                 return;
 
+            // The countdown must not commit signatures that are being canceled.
+            _autoCommitTimer?.Stop();
+
             // A window closed before any transaction gets Canceled; otherwise the current state is
             // passed on, with the transaction error only in the Error state.
             var newState = State == State.Unknown ? State.Canceled : State;
@@ -430,7 +433,9 @@ namespace CloudSignerNg.ViewModels
                 this.RaisePropertyChanged(nameof(IsError));
                 this.RaisePropertyChanged(nameof(MultiSign));
             }
-            else if (setSignedState)
+
+            // Error code 7 both finishes the transaction and marks the signatures.
+            if (setSignedState)
             {
                 UpdateSignatures(newSignTransactionRevision);
             }

@@ -124,7 +124,9 @@ namespace CloudSignerNg.ViewModels
             }
             catch (Exception e)
             {
-                Logger.Error(e, "Error when initializing the add new card model!");
+                Logger.Error(e, "Error when synchronizing the card!");
+                TransactionError = true;
+                ErrorMessage = e.Message;
             }
           
         }
@@ -171,9 +173,12 @@ namespace CloudSignerNg.ViewModels
                 }
                 else if (dataTransaction.State == State.Canceled)
                 {
-                    // A canceled sync returns the form to its initial state, but the transaction
-                    // stays set, so the next button press takes the close path.
+                    // A canceled sync is dropped and the form returns to its initial state for the
+                    // selected card, so the next button press starts a new one.
+                    _transaction = null;
+                    this.RaisePropertyChanged(nameof(TransactionInProgress));
                     Initialize();
+                    OnShow();
                     
                 }
                 else if (dataTransaction.State == State.Error)
