@@ -80,10 +80,9 @@ public class CardDataTests
 		// A card without keys empties both pages.
 		var client = TestApp.Client();
 		var bare = TestApp.CreateCard(client, new Card { Label = "No keys", Provider = "/providers/1" });
-		await TestApp.WaitFor(() => TestApp.Main.Cards.OfType<CarouselCardViewModel>().Any(c => c.Card.NodePath == bare));
-		var tile = TestApp.Main.Cards.OfType<CarouselCardViewModel>().Single(c => c.Card.NodePath == bare);
-		certificates.OnCardSelected(tile);
-		keysPage.OnCardSelected(tile);
+		await TestApp.WaitFor(() => CardsTests.Tile(bare) != null);
+		certificates.OnCardSelected(CardsTests.Tile(bare));
+		keysPage.OnCardSelected(CardsTests.Tile(bare));
 		Assert.Equal((0, null), (certificates.Certificates.Count, certificates.Selected));
 		Assert.Equal((0, null), (keysPage.Keys.Count, keysPage.Selected));
 		client.Delete<Card>(bare);

@@ -12,7 +12,7 @@ namespace CloudSignerNg.Tests;
 
 public class CardsTests
 {
-	private static CarouselCardViewModel Tile(string path) =>
+	internal static CarouselCardViewModel Tile(string path) =>
 		TestApp.Main.Cards.OfType<CarouselCardViewModel>().SingleOrDefault(c => c.Card.NodePath == path);
 
 	/// <summary>Adds a card through the add-card page with the given code; returns the page.</summary>

@@ -143,6 +143,7 @@ public class SignTests : IDisposable
 		var settings = ServicesRegistry.ServiceProvider.GetService<ICloudSignerConfig>()!.Settings;
 		var card = await CardsTests.AddedCard();
 		ServicesRegistry.ServiceProvider.GetService<ICacheService>()!.CacheOtt(card, "123456");
+		var autoCommitTime = settings.AutoCommitTime;
 		settings.AutoCommitTime = 1;
 		var client = TestApp.Client();
 		try
@@ -159,7 +160,7 @@ public class SignTests : IDisposable
 		}
 		finally
 		{
-			settings.AutoCommitTime = 6;
+			settings.AutoCommitTime = autoCommitTime;
 			client.Disconnect();
 		}
 	}
