@@ -482,19 +482,19 @@ namespace CloudSignerNg
 
     public bool IsVirtualCardInserted(Card card)
     {
-      var reader = false;
+      var inserted = false;
       try
       {
         var readersList = GetReaders();
         var insertedReaders = readersList.Where(v => v.Card == card.NodePath);
-        reader = insertedReaders.FirstOrDefault() != null;
+        inserted = insertedReaders.FirstOrDefault() != null;
       }
       catch (Exception e)
       {
         Logger.Error(e);
       }
 
-      return reader;
+      return inserted;
     }
 
     public string GenerateNewId(string nodePath)
@@ -593,8 +593,8 @@ namespace CloudSignerNg
           // Provider change event process it
           if (providerChanged.Success)
           {
-            var providersModel = ServicesRegistry.ServiceProvider.GetService<IMainModel>();
-            providersModel?.OnReloadProviders();
+            var mainModel = ServicesRegistry.ServiceProvider.GetService<IMainModel>();
+            mainModel?.OnReloadProviders();
           }
           
           // Found a new signature to apply

@@ -140,7 +140,7 @@ namespace UiControlsNg
             int focused = GetFocused();
             // True when the last box has focus and all six digits are filled, so Backspace deletes
             // the last digit instead of only moving left.
-            bool countered = (focused + 1 == MaxDigits) && (_position == MaxDigits);
+            bool onLastFilledBox = (focused + 1 == MaxDigits) && (_position == MaxDigits);
             
             if (e.Key == Key.Left)
             {   
@@ -167,7 +167,7 @@ namespace UiControlsNg
             {
                 // On an earlier filled box, Backspace only steps left; the digit is removed only
                 // at the end of the entered code.
-                if (focused < _position && !countered)
+                if (focused < _position && !onLastFilledBox)
                 {
                     focused--;
                     focused = focused < 0 ? 0 : focused;

@@ -49,7 +49,7 @@ public interface ICloudSignerContext
     /// <summary>
     /// Reports through the return value whether a token is cached, and passes that token out.
     /// </summary>
-    bool HasOttCached(string vard, out string ott);
+    bool HasOttCached(string card, out string ott);
 
     void SetRepositoryStarted(bool started);
     void SetConnected(bool connected);

@@ -73,9 +73,9 @@ namespace CloudSignerNg.Localizer
       if (config != null)
       {
         config.Load();
-        string configredCulture = config.Settings.Culture;
+        string configuredCulture = config.Settings.Culture;
         // The value "system" selects the current OS culture name, e.g. "pl-PL".
-        string selected = configredCulture.CompareTo(SystemCulture) == 0 ? CultureInfo.CurrentCulture.Name : configredCulture;
+        string selected = configuredCulture.CompareTo(SystemCulture) == 0 ? CultureInfo.CurrentCulture.Name : configuredCulture;
 
         var languages = GetLanguages();
         var found = languages.FirstOrDefault((v) => { return v.Code.CompareTo(selected) == 0; });

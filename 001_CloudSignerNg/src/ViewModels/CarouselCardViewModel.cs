@@ -68,10 +68,10 @@ public class CarouselCardViewModel : BaseCarouselCardViewModel, ICarouselCardVie
     public void Update(Card card)
     {
         // Without a context or snapshot the tile keeps its old values.
-        var context = ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()?.GetRepoSnapshot();
-        if (context is not null)
+        var snapshot = ServicesRegistry.ServiceProvider.GetService<ICloudSignerContext>()?.GetRepoSnapshot();
+        if (snapshot is not null)
         {
-            IntUpdate(card, context);
+            IntUpdate(card, snapshot);
         }
     }
 

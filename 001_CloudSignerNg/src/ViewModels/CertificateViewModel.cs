@@ -33,7 +33,7 @@ namespace CloudSignerNg.ViewModels
         /// <summary>
         /// Stays null when the certificate text cannot be parsed, and then both viewers do nothing.
         /// </summary>
-        private readonly X509Certificate2? _x506Certificate;
+        private readonly X509Certificate2? _x509Certificate;
 
         private bool _selected;
         private ObservableCollection<KeyValue> _properties = new ObservableCollection<KeyValue>();
@@ -78,14 +78,14 @@ namespace CloudSignerNg.ViewModels
                 // The rows are collected in a local list and assigned once, so the view sees the
                 // finished set in a single change.
                 var properties = new ObservableCollection<KeyValue>();
-                _x506Certificate = CertificateUtil.CertFromString(key.Certificate);
-                if (_x506Certificate != null)
+                _x509Certificate = CertificateUtil.CertFromString(key.Certificate);
+                if (_x509Certificate != null)
                 {
-                    Subject = _x506Certificate.GetNameInfo(X509NameType.SimpleName, false);
-                    Issuer = _x506Certificate.GetNameInfo(X509NameType.SimpleName, true);
+                    Subject = _x509Certificate.GetNameInfo(X509NameType.SimpleName, false);
+                    Issuer = _x509Certificate.GetNameInfo(X509NameType.SimpleName, true);
                     // The date is formatted in the current culture when the model is built; a
                     // later language switch does not reformat it.
-                    ValidTo = _x506Certificate.NotAfter.ToString(CultureInfo.CurrentCulture);
+                    ValidTo = _x509Certificate.NotAfter.ToString(CultureInfo.CurrentCulture);
                     UseCounter = key.UseCounter.ToString();
                     properties.Add(new KeyValue{Key= Localizer.Localizer.Instance["CertificateViewModel_IssuedFor"], Value= Subject});
                     properties.Add(new KeyValue{Key= Localizer.Localizer.Instance["CertificateViewModel_IssuedBy"], Value= Issuer});
@@ -160,7 +160,7 @@ namespace CloudSignerNg.ViewModels
         {
             try
             {
-                if (_x506Certificate != null)
+                if (_x509Certificate != null)
                 {
                     // A fresh temporary name is created for each call, and the ".crt" extension
                     // lets the previewer treat the file as a certificate.
@@ -168,7 +168,7 @@ namespace CloudSignerNg.ViewModels
                     using (var certFileStream = File.Create(filename))
                     {
                         // RawData holds the DER encoding of the certificate.
-                        var certContent = _x506Certificate.RawData;
+                        var certContent = _x509Certificate.RawData;
                         certFileStream.Write(certContent, 0, certContent.Length);
                         // Flushed first, so the previewer finds the whole certificate on disk.
                         certFileStream.Flush();
@@ -195,12 +195,12 @@ namespace CloudSignerNg.ViewModels
         {
             try
             {
-                if (_x506Certificate != null)
+                if (_x509Certificate != null)
                 {
                     var mainWindowHandle = GetMainWindowHandleWin();
                     // The main window handle makes the dialog its owner; a zero handle shows it
                     // without an owner.
-                    X509Certificate2UI.DisplayCertificate(_x506Certificate, mainWindowHandle);
+                    X509Certificate2UI.DisplayCertificate(_x509Certificate, mainWindowHandle);
                 }
             }
             catch (Exception ex)

@@ -85,15 +85,15 @@ public class CertificatesViewModel : ViewModelBase, ICertificatesViewModel
         var selectedCard = ServicesRegistry.ServiceProvider.GetService<IMainModel>()?.GetSelectedCard();
         if (selectedCard is not null)
         {
-            var cardCache = ServicesRegistry.ServiceProvider.GetService<ICacheService>()?.GetSelectedCertificateId(selectedCard.Card.NodePath);
-            if (string.IsNullOrEmpty(cardCache))
+            var selectedCertificateId = ServicesRegistry.ServiceProvider.GetService<ICacheService>()?.GetSelectedCertificateId(selectedCard.Card.NodePath);
+            if (string.IsNullOrEmpty(selectedCertificateId))
             {
                 return null;
             }
 
             foreach (var cert in Certificates)
             {
-                if (cert.CertificateId.CompareTo(cardCache) == 0)
+                if (cert.CertificateId.CompareTo(selectedCertificateId) == 0)
                 {
                     return cert;
                 }

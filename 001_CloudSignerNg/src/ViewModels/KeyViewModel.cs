@@ -23,7 +23,7 @@ namespace CloudSignerNg.ViewModels
         public string CertificateLabel { get; private set; } = "";
         public string CertificateId { get; private set; } = "";
         
-        private readonly X509Certificate2? _x506Certificate;
+        private readonly X509Certificate2? _x509Certificate;
 
         private bool _selected;
         private ObservableCollection<KeyValue> _properties = new ObservableCollection<KeyValue>();
@@ -61,8 +61,8 @@ namespace CloudSignerNg.ViewModels
                 var properties = new ObservableCollection<KeyValue>();
                 // The key properties are filled only when the certificate parses; otherwise Id
                 // stays empty and the cached selection cannot match this key.
-                _x506Certificate = CertificateUtil.CertFromString(key.Certificate);
-                if (_x506Certificate != null)
+                _x509Certificate = CertificateUtil.CertFromString(key.Certificate);
+                if (_x509Certificate != null)
                 {
                     Label = key.Label;
                     Type = key.KeyAlg;

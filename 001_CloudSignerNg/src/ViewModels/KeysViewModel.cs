@@ -80,8 +80,8 @@ namespace CloudSignerNg.ViewModels
             {
                 return null;
             }
-            var carudCardModel = mainModel.GetSelectedCard();
-            if (carudCardModel != null)
+            var selectedCard = mainModel.GetSelectedCard();
+            if (selectedCard != null)
             {
                 var cacheService = ServicesRegistry.ServiceProvider.GetService<ICacheService>();
                 if( cacheService == null)
@@ -89,8 +89,8 @@ namespace CloudSignerNg.ViewModels
                     return null;
                 }
                 // The card path is assumed to be set for the selected card.
-                var KeyId = cacheService.GetSelectedKeyId(carudCardModel.Card.NodePath!);
-                if (string.IsNullOrEmpty(KeyId))
+                var keyId = cacheService.GetSelectedKeyId(selectedCard.Card.NodePath!);
+                if (string.IsNullOrEmpty(keyId))
                 {
                     return null;
                 }
@@ -98,7 +98,7 @@ namespace CloudSignerNg.ViewModels
                 // the new card.
                 foreach (var data in Keys)
                 {
-                    if (data.Id.CompareTo(KeyId) == 0)
+                    if (data.Id.CompareTo(keyId) == 0)
                     {
                         return data;
                     }
@@ -148,10 +148,10 @@ namespace CloudSignerNg.ViewModels
             {
                 return;
             }
-            var carudCardModel = mainModel.GetSelectedCard();
-            if (carudCardModel != null)
+            var selectedCard = mainModel.GetSelectedCard();
+            if (selectedCard != null)
             {
-                Update(carudCardModel);
+                Update(selectedCard);
             }
         }
 
@@ -168,10 +168,10 @@ namespace CloudSignerNg.ViewModels
             {
                 return;
             }
-            var carudCardModel = mainModel?.GetSelectedCard();
-            if (carudCardModel != null)
+            var selectedCard = mainModel?.GetSelectedCard();
+            if (selectedCard != null)
             {
-                cacheService.SelectCertificate(carudCardModel.Card.NodePath!, certificateId);
+                cacheService.SelectCertificate(selectedCard.Card.NodePath!, certificateId);
                 navigation.ChangeView("Certificates");
             }
         }

@@ -16,7 +16,7 @@ namespace CloudSignerNg.ViewModels;
 /// </summary>
 public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainModel, IViewModel, IRepoChangedNotification
 {
-    private IPageViewModel _CurrentPage;
+    private IPageViewModel _currentPage;
 
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     private bool _isAboutViewSelected;
@@ -29,7 +29,7 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
     {
         // Starts on the keyed "About" page; the setter then derives the four Is...ViewSelected
         // flags from its type.
-        CurrentPage = _CurrentPage = ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("About");
+        CurrentPage = _currentPage = ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("About");
         ChangePageCommand = ReactiveCommand.Create<string>(ChangeView);
 
         // nothing to show at start. data are not ready yet
@@ -45,17 +45,17 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
 
     public IPageViewModel CurrentPage
     {
-        get => _CurrentPage;
+        get => _currentPage;
         private set
         {
             // The selection flags are recomputed after every assignment, so exactly one of them is
             // true only when the page implements one of the four interfaces; a null page clears
             // them all.
-            this.RaiseAndSetIfChanged(ref _CurrentPage, value);
-            IsAboutViewSelected = _CurrentPage is IAboutViewModel;
-            IsConfigurationViewSelected = _CurrentPage is IConfigurationViewModel;
-            IsCertificatesViewSelected = _CurrentPage is ICertificatesViewModel;
-            IsKeysViewSelected = _CurrentPage is IKeysViewModel;
+            this.RaiseAndSetIfChanged(ref _currentPage, value);
+            IsAboutViewSelected = _currentPage is IAboutViewModel;
+            IsConfigurationViewSelected = _currentPage is IConfigurationViewModel;
+            IsCertificatesViewSelected = _currentPage is ICertificatesViewModel;
+            IsKeysViewSelected = _currentPage is IKeysViewModel;
         }
     }
 
@@ -340,8 +340,8 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
     {
         // Adds the entry only when none is present; RaisePropertyChanged is needed because Cards
         // itself does not change.
-        var addNewModel = Cards.Where(v => v is CarouselAddCardViewModel).Count();
-        if (addNewModel == 0)
+        var addNewCardCount = Cards.Where(v => v is CarouselAddCardViewModel).Count();
+        if (addNewCardCount == 0)
         {
             Cards.Add((BaseCarouselCardViewModel)new CarouselAddCardViewModel(this));
             this.RaisePropertyChanged(nameof(Cards));
@@ -353,8 +353,8 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
         ICarouselCardViewModel? selectedCard = null;
         try
         {
-            var context = ServicesRegistry.ServiceProvider.GetService<ICacheService>();
-            if (context == null)
+            var cacheService = ServicesRegistry.ServiceProvider.GetService<ICacheService>();
+            if (cacheService == null)
             {
                 Logger.Warn("No ICacheService available!");
                 return;
@@ -376,7 +376,7 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
                 {
                     if (card is ICarouselCardViewModel cardModel)
                     {
-                        if (context.IsCardSelected(cardModel.Card.NodePath))
+                        if (cacheService.IsCardSelected(cardModel.Card.NodePath))
                         {
                             selectedCard = cardModel;
                         }

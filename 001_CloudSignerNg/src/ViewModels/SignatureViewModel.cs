@@ -19,7 +19,7 @@ public class SignatureViewModel : ViewModelBase
     private Signature _signature;
 
     private string _process = "";
-    private readonly X509Certificate2? _x506Certificate;
+    private readonly X509Certificate2? _x509Certificate;
 
     private string _subject = "";
     private string _issuer = "";
@@ -44,15 +44,15 @@ public class SignatureViewModel : ViewModelBase
 
         if (key != null)
         {
-            _x506Certificate = CertificateUtil.CertFromString(key.Certificate);
-            if (_x506Certificate != null)
+            _x509Certificate = CertificateUtil.CertFromString(key.Certificate);
+            if (_x509Certificate != null)
             {
-                subject = _x506Certificate.GetNameInfo(X509NameType.SimpleName, false);
+                subject = _x509Certificate.GetNameInfo(X509NameType.SimpleName, false);
                 // The true argument takes the simple name from the issuer instead of the subject.
-                issuer = _x506Certificate.GetNameInfo(X509NameType.SimpleName, true);
+                issuer = _x509Certificate.GetNameInfo(X509NameType.SimpleName, true);
                 // Expiry is formatted in the current UI culture, so the text differs between
                 // machines.
-                valid = _x506Certificate.NotAfter.ToString(System.Globalization.CultureInfo.CurrentCulture);
+                valid = _x509Certificate.NotAfter.ToString(System.Globalization.CultureInfo.CurrentCulture);
             }
         }
 
