@@ -56,10 +56,10 @@ namespace CloudSignerNg.ThemeSelector
 
 			switch (theme.Name)
 			{
-				case "light":
+				case Theme.Light:
 					_selectedTheme = ThemeVariant.Light;
 					break;
-				case "dark":
+				case Theme.Dark:
 					_selectedTheme = ThemeVariant.Dark;
 					break;
 				// Any name other than light or dark, including "default", follows the system

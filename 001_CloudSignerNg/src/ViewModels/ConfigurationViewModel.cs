@@ -106,7 +106,7 @@ namespace CloudSignerNg.ViewModels
                 Themes = ThemeSelector.ThemeSelector.Themes;
                 // Themes has a private setter that raises nothing, so the change is announced by
                 // hand.
-                this.RaisePropertyChanged("Themes");
+                this.RaisePropertyChanged(nameof(Themes));
                 // Setting the same index again raises no change but still applies the theme and
                 // saves.
                 CurrentTheme = currentTheme;
@@ -213,7 +213,7 @@ namespace CloudSignerNg.ViewModels
         {
             // "system" stands for the operating system culture, so for example "system" on a
             // German machine looks up "de-DE".
-            var selected = code.CompareTo("system") == 0 ? CultureInfo.CurrentCulture.Name: code;
+            var selected = code.CompareTo(Localizer.Localizer.SystemCulture) == 0 ? CultureInfo.CurrentCulture.Name: code;
 
             var language = Languages.FirstOrDefault(v => v.Code.CompareTo(selected) == 0);
             // An unknown culture falls back to the first language in the list.
@@ -223,12 +223,12 @@ namespace CloudSignerNg.ViewModels
         private void SelectTheme(string name)
         {
             // An empty or null name means the theme called "default".
-            var selected = string.IsNullOrEmpty(name) ? "default": name;
+            var selected = string.IsNullOrEmpty(name) ? Theme.Default: name;
 
             var theme = Themes.FirstOrDefault(v => v.Name.CompareTo(selected) == 0);
             if( theme == null)
             {
-                theme = Themes.FirstOrDefault(v => v.Name.CompareTo("default") == 0);
+                theme = Themes.FirstOrDefault(v => v.Name.CompareTo(Theme.Default) == 0);
             }
             // When neither the saved theme nor "default" is found, the first theme is used.
             _currentTheme = theme != null? Themes.IndexOf(theme): 0;

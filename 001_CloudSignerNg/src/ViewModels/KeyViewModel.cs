@@ -70,9 +70,9 @@ namespace CloudSignerNg.ViewModels
                     Id = key.KeyId;
                     // The public exponent is Base64 in the key data and is shown as hex.
                     var exponent = DataUtil.Base64ToHex(key.PublicExponent);
-                    // The modulus is long, so it is shortened with a length argument of 6 before
-                    // display.
-                    var modulus = DataUtil.Shorten(DataUtil.Base64ToHex(key.PublicModulus), 6);
+                    // The modulus is long, so it is shortened to its first and last
+                    // MAX_SUBLENGTH characters before display.
+                    var modulus = DataUtil.Shorten(DataUtil.Base64ToHex(key.PublicModulus), DataUtil.MAX_SUBLENGTH);
                     properties.Add(new KeyValue{Key= Localizer.Localizer.Instance["KeyViewModel_Label"], Value= Label});
                     properties.Add(new KeyValue{Key= Localizer.Localizer.Instance["KeyViewModel_KeyType"], Value= Type});
                     properties.Add(new KeyValue{Key= Localizer.Localizer.Instance["KeyViewModel_KeyNumOfUse"], Value= UseCounter});

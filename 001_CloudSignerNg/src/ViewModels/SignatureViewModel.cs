@@ -62,8 +62,8 @@ public class SignatureViewModel : ViewModelBase
         Issuer = issuer;
         ValidTo = valid;
         // The input data is shown as hex in groups of 4 characters; the short form uses 6.
-        Hash = DataUtil.ChunkSplitter(DataUtil.Base64ToHex(_signature.InputData), 4);
-        HashShort = DataUtil.Shorten(DataUtil.Base64ToHex(_signature.InputData),6);
+        Hash = DataUtil.ChunkSplitter(DataUtil.Base64ToHex(_signature.InputData), DataUtil.MAX_CHUNK);
+        HashShort = DataUtil.Shorten(DataUtil.Base64ToHex(_signature.InputData), DataUtil.MAX_SUBLENGTH);
     }
 
     public Signature Signature
