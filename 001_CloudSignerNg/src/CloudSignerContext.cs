@@ -385,7 +385,7 @@ namespace CloudSignerNg
           batch.AppendUpdate(signature.NodePath, signature);
         }
         
-        batch.AppendDelete(((RepoNode)transaction).NodePath, transaction);
+        batch.AppendDelete(transaction.NodePath, transaction);
         
         _client.ExecuteBatch(batch);
       }
@@ -428,7 +428,7 @@ namespace CloudSignerNg
         }
 
         if (transaction != null)
-          batch.AppendDelete(((RepoNode)transaction).NodePath, transaction);
+          batch.AppendDelete(transaction.NodePath, transaction);
         
         _client.ExecuteBatch(batch);
       }

@@ -103,7 +103,6 @@ namespace CloudSignerNg.ViewModels
                 // Falls back to a random GUID when no context exists. In that case the create and
                 // transaction calls below do nothing through the null-conditional.
                 string cardId = context?.GenerateNewId("/cards") ?? Guid.NewGuid().ToString();
-                string cardNodeName = cardId!;
 
                 // The card fields are filled in before the provider check. If that check returns
                 // early, the half-filled _card is kept until Initialize replaces it.
@@ -121,7 +120,7 @@ namespace CloudSignerNg.ViewModels
                 }
                 _card.Provider = SelectedProvider.NodePath;
 
-                string cardNodePath = CloudSigner.RepoClient.RepoPath.Combine("/cards", cardNodeName);
+                string cardNodePath = CloudSigner.RepoClient.RepoPath.Combine("/cards", cardId);
                 context?.CreateCard(cardNodePath, _card);
                 _card.NodePath = cardNodePath;
 

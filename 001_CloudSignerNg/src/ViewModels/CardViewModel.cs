@@ -60,8 +60,7 @@ public class CardViewModel : ViewModelBase, ICardViewModel
             }
         };
 
-        var properties = new System.Collections.ObjectModel.ObservableCollection<KeyValue>();
-        Properties = properties;
+        Properties = new System.Collections.ObjectModel.ObservableCollection<KeyValue>();
 
         // Raised so bindings see a null card before the first Update.
         this.RaisePropertyChanged(nameof(Card));

@@ -89,7 +89,7 @@ namespace CloudSignerNg.ViewModels
                     return null;
                 }
                 // The card path is assumed to be set for the selected card.
-                var keyId = cacheService.GetSelectedKeyId(selectedCard.Card.NodePath!);
+                var keyId = cacheService.GetSelectedKeyId(selectedCard.Card.NodePath);
                 if (string.IsNullOrEmpty(keyId))
                 {
                     return null;
@@ -171,7 +171,7 @@ namespace CloudSignerNg.ViewModels
             var selectedCard = mainModel?.GetSelectedCard();
             if (selectedCard != null)
             {
-                cacheService.SelectCertificate(selectedCard.Card.NodePath!, certificateId);
+                cacheService.SelectCertificate(selectedCard.Card.NodePath, certificateId);
                 navigation.ChangeView("Certificates");
             }
         }

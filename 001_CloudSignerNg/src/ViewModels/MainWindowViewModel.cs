@@ -29,13 +29,11 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
     {
         // Starts on the keyed "About" page; the setter then derives the four Is...ViewSelected
         // flags from its type.
-        CurrentPage = _currentPage = ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("About");
+        CurrentPage = ServicesRegistry.ServiceProvider.GetKeyedService<IPageViewModel>("About");
         ChangePageCommand = ReactiveCommand.Create<string>(ChangeView);
 
         // nothing to show at start. data are not ready yet
-        var noCards = new ObservableCollection<BaseCarouselCardViewModel>();
-
-        Cards = noCards;
+        Cards = new ObservableCollection<BaseCarouselCardViewModel>();
         // add proxy object as service instance
         ServicesRegistry.ServiceProvider.GetService<INavigation>()?.InjectProxy(this);
         // Registers this instance with the navigation and repository-change services so their
@@ -343,7 +341,7 @@ public class MainWindowViewModel : ViewModelBase, INavigation, IUiEvents, IMainM
         var addNewCardCount = Cards.Where(v => v is CarouselAddCardViewModel).Count();
         if (addNewCardCount == 0)
         {
-            Cards.Add((BaseCarouselCardViewModel)new CarouselAddCardViewModel(this));
+            Cards.Add(new CarouselAddCardViewModel(this));
             this.RaisePropertyChanged(nameof(Cards));
         }
     }

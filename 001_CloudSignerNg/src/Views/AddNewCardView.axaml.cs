@@ -58,7 +58,6 @@ public partial class AddNewCardView : UserControl
     private void ComboBox_DropDownClosed(object? sender, EventArgs e)
     {
         // Returns focus to the token field after a provider is picked.
-        var ott= this.FindControl<OttInput>("ott");
         ott.Focus();
     }
 }

@@ -39,7 +39,7 @@ public partial class SynchronizeCardView : UserControl
                         return;
                     // The setting is read on every completion, so a changed auto-accept value
                     // applies to the next code.
-                    var cfg = ServiceProviderServiceExtensions.GetService<ICloudSignerConfig>(ServicesRegistry.ServiceProvider);
+                    var cfg = ServicesRegistry.ServiceProvider.GetService<ICloudSignerConfig>();
                     if (cfg == null)
                     {
                         Logger.Error("No provider available ICloudSignerConfig!");
@@ -49,7 +49,7 @@ public partial class SynchronizeCardView : UserControl
                     // must press Enter or the button to refresh.
                     if (cfg.Settings.AutoAcceptOTT || e.Enter)
                         // execute command
-                        await Observable.GetAwaiter(viewModel.SynchronizeCardCommand.Execute());
+                        await viewModel.SynchronizeCardCommand.Execute();
                     break;
                 }
         }
@@ -58,7 +58,6 @@ public partial class SynchronizeCardView : UserControl
     private void ComboBox_DropDownClosed(object? sender, EventArgs e)
     {
         // Returns focus to the code box after the drop-down closes, so typing can continue.
-        var ottControl = this.FindControl<OttInput>("ott");
-        ottControl?.Focus();
+        ott.Focus();
     }
 }
