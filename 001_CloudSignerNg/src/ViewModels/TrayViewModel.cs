@@ -81,7 +81,7 @@ namespace CloudSignerNg.ViewModels
 		public string ToolTip
 		{
 			get => _toolTip;
-			set { _ = this.RaiseAndSetIfChanged(ref _toolTip, value); }
+			set { this.RaiseAndSetIfChanged(ref _toolTip, value); }
 		}
 
 		public CloudSignerState AppState
