@@ -187,9 +187,8 @@ namespace CloudSignerNg.ViewModels
                     settings.VerifyIfDataIsUpToDate = VerifyIfDataIsUpToDate;
                     settings.SessionOTT = SessionOTT;
                     // "system" is kept while the language shown is still the one it stands for.
-                    var systemLanguage = Languages.FirstOrDefault(v => v.Code.CompareTo(CultureInfo.CurrentCulture.Name) == 0);
                     var followsSystem = settings.Culture.CompareTo(Localizer.Localizer.SystemCulture) == 0 &&
-                                        _currentLanguage == (systemLanguage != null ? Languages.IndexOf(systemLanguage) : 0);
+                                        _currentLanguage == CultureIndex(Localizer.Localizer.SystemCulture);
                     // The language index has no lower bound check here; it only ever comes from
                     // SelectCulture or from the bound selector.
                     if( _currentLanguage < _languages.Count && !followsSystem)
@@ -211,13 +210,18 @@ namespace CloudSignerNg.ViewModels
         
         private void SelectCulture(string code)
         {
+            _currentLanguage = CultureIndex(code);
+        }
+
+        private int CultureIndex(string code)
+        {
             // "system" stands for the operating system culture, so for example "system" on a
             // German machine looks up "de-DE".
             var selected = code.CompareTo(Localizer.Localizer.SystemCulture) == 0 ? CultureInfo.CurrentCulture.Name: code;
 
             var language = Languages.FirstOrDefault(v => v.Code.CompareTo(selected) == 0);
             // An unknown culture falls back to the first language in the list.
-            _currentLanguage = language != null? Languages.IndexOf(language): 0;
+            return language != null? Languages.IndexOf(language): 0;
         }
         
         private void SelectTheme(string name)
